@@ -495,7 +495,7 @@ namespace DIYPre_ConfigTool
         void ShowCalibration()
         {
 
-            if (_Owner.ReadCalibration(out _calLOffset, out _calLFactor, out _calROffset, out _calRFactor))
+            if (_Owner.ReadCalibration(ref _calLOffset, ref _calLFactor, ref _calROffset, ref _calRFactor))
             {
                 //No signal on one of the channels: fill in default values
                 if (float.IsNaN(_calLOffset) || float.IsNaN(_calROffset))
@@ -503,7 +503,7 @@ namespace DIYPre_ConfigTool
                     float shiftSum = 0;
                     // If the conversion fails, the NaN values stay and are shown as text, which
                     // EnterCalibrationEdit later replaces.
-                    if (_Owner.ConvertGainSwitchValue(0, out shiftSum))
+                    if (_Owner.ConvertGainSwitchValue(0, ref shiftSum))
                     {
                         lblSwitchResult.Text = shiftSum.ToString();
                         edTestVolume.Text = (0).ToString();
@@ -661,7 +661,7 @@ namespace DIYPre_ConfigTool
                 float setVol = float.Parse(edTestVolume.Text.Replace(',', '.'), CultureInfo.InvariantCulture);
                 float outVol = 0;
 
-                if (_Owner.ConvertGainSwitchValue(setVol, out outVol))
+                if (_Owner.ConvertGainSwitchValue(setVol, ref outVol))
                 {
                     lblSwitchResult.Text = outVol.ToString();
                 }
@@ -693,7 +693,7 @@ namespace DIYPre_ConfigTool
         {
             ushort leftValue = 0;
             ushort rightValue = 0;
-            if (_Owner.GetShiftValues(out leftValue, out rightValue))
+            if (_Owner.GetShiftValues(ref leftValue, ref rightValue))
             {
                 // Shown as four hex digits to match the 0x labels and the hex-only input filter.
                 tbLeftShiftValue.Text = String.Format("{0:X4}", leftValue);

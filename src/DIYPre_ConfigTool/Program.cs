@@ -53,6 +53,32 @@ namespace DIYPre_ConfigTool
     USBQRYSUBCMD_START_APPLICATION = 98,
     USBQRYSUBCMD_START_BOOTLOADER = 99
   };
+
+  /// <summary>
+  /// Commands of parser 1 that the bootloader answers.
+  /// </summary>
+  public enum DiyPre_Config_AppCommandsEnum
+  {
+    CMD_DO_WARMSTART = DIYUSBQUERYSubCommands.USBQRYSUBCMD_START_APPLICATION
+  };
+
+  public enum DiyPre_Config_ErrorCodeEnum
+  {
+    EC_NO_ERROR = 0
+  };
+
+  /// <summary>
+  /// The parameter read request, as RetrieveSystemMetrics builds it by hand.
+  /// </summary>
+  public enum DataRequestTypes
+  {
+    CMD_READ_PARAM = 0x1E
+  };
+
+  public enum MainBusRequests
+  {
+    CMD_READ_SYSTEM_METRICS = 5
+  };
   #endregion
 
 

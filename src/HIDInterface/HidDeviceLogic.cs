@@ -2480,4 +2480,18 @@ namespace HIDInterface
         private static SemaphoreSlim _dataPacketReceived = new SemaphoreSlim(0,1);
         private static SemaphoreSlim _dataPacketTransmit = new SemaphoreSlim(0,1);
     }
+
+    public static class ModuleHardwareAddressExtensions
+    {
+        /// <summary>
+        /// The next address in the enum's declared order; HW_ADDRESS_INVALID after the last one,
+        /// which ends the update loop.
+        /// </summary>
+        public static HidDeviceLogic.ModuleHardwareAddress Next(this HidDeviceLogic.ModuleHardwareAddress address)
+        {
+            var addresses = (HidDeviceLogic.ModuleHardwareAddress[])Enum.GetValues(typeof(HidDeviceLogic.ModuleHardwareAddress));
+            int ix = Array.IndexOf(addresses, address) + 1;
+            return ix < addresses.Length ? addresses[ix] : HidDeviceLogic.ModuleHardwareAddress.HW_ADDRESS_INVALID;
+        }
+    }
 }
