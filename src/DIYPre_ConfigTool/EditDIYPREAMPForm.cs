@@ -226,6 +226,7 @@ namespace DIYPre_ConfigTool
 
             lbDeviceInfo.Items.Clear();
             ShowSerialNumber();
+            ShowCalibration();
             ShowUpdateList();
 
             ShowUpdateButton();
@@ -348,7 +349,7 @@ namespace DIYPre_ConfigTool
                             // When MAIN is not first, the remaining modules are updated in this
                             // same call, and EndUpdate runs inside UpdateOtherModules.
                             System.Threading.Thread.Sleep(500);
-                            updateFailure = UpdateOtherModules();
+                            updateFailure = !UpdateOtherModules();
                         }
                     }
                     else
@@ -438,7 +439,7 @@ namespace DIYPre_ConfigTool
                 if (_Owner.DetermineUpdateStep(_Owner.BundleUpdateFilename, false))
                 {
                     System.Threading.Thread.Sleep(500);
-                    updateFailure = UpdateOtherModules();
+                    updateFailure = !UpdateOtherModules();
                 }
                 else
                 {

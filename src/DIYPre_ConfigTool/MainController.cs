@@ -83,7 +83,7 @@ namespace DIYPre_ConfigTool {
     }
 
     private remoteData readReleaseFileAsync(string aFilename) {
-      var task = Task.Run(() => DorlerixHttpClient.GetRemoteUpdateFile("https://updates.example/" + aFilename));
+      var task = Task.Run(() => DorlerixHttpClient.GetRemoteUpdateFile(Properties.Settings.Default.UpdateBaseUrl + aFilename));
       task.Wait();
       return task.Result;
     }
@@ -94,7 +94,7 @@ namespace DIYPre_ConfigTool {
         if (System.Net.NetworkInformation.NetworkInterface.GetIsNetworkAvailable()) {
           using (HttpClient client = new HttpClient()) {
             Stream responseStream = null;
-            HttpResponseMessage response = await client.GetAsync("https://updates.example/" + aFilename);
+            HttpResponseMessage response = await client.GetAsync(Properties.Settings.Default.UpdateBaseUrl + aFilename);
             response.EnsureSuccessStatusCode();
             responseStream = await response.Content.ReadAsStreamAsync();
 

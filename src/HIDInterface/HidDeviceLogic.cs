@@ -861,12 +861,14 @@ namespace HIDInterface
                     // -0x14D & 0xFF = 0xB3.
                     checksum = (-checksum) & 0xFF;
 
-                    // On a checksum mismatch nothing is sent, and result stays CCMD_OK.
+                    // On a checksum mismatch nothing is sent, and the CRC error is reported.
                     if (checksum == int.Parse(IntelHexArray.Substring(inIx, 2), System.Globalization.NumberStyles.HexNumber))
                     {
                         decodedBin[bufIx + 4] = (byte)checksum;
                         result = SendUpdateBinaryLine(deviceAddress, decodedBin, aProgramMode);
                     }
+                    else
+                        result = UpdateResult.CCMD_HEX_REC_CRC_ERROR;
                 }
                 catch
                 {
@@ -1422,8 +1424,7 @@ namespace HIDInterface
                         if (processSucceeded)
                         {
                             // A PGM-mode record (":01000081") names its target in the data byte.
-                            // The update stops when the target does not match the selected module;
-                            // PHONO and EQ targets are always refused here.
+                            // The update stops when the target does not match the selected module.
                             if (line.StartsWith(":01000081"))
                                 switch(line.Substring(9,2))
                                 {
@@ -1476,10 +1477,12 @@ namespace HIDInterface
                                             description += ", SPI memory";
                                         break;
                                     case "40":
-                                        processSucceeded = ReturnFalseAndSetUpdateResult(ModuleAddressToStr(_currentUpdateModule));
+                                        if (_currentUpdateModule != ModuleHardwareAddress.HW_ADDRESS_PHONO)
+                                            processSucceeded = ReturnFalseAndSetUpdateResult(ModuleAddressToStr(_currentUpdateModule));
                                         break;
                                     case "50":
-                                        processSucceeded = ReturnFalseAndSetUpdateResult(ModuleAddressToStr(_currentUpdateModule));
+                                        if (_currentUpdateModule != ModuleHardwareAddress.HW_ADDRESS_EQ)
+                                            processSucceeded = ReturnFalseAndSetUpdateResult(ModuleAddressToStr(_currentUpdateModule));
                                         break;
                                 }
                             if (processSucceeded)
@@ -1493,7 +1496,7 @@ namespace HIDInterface
                                     this._updateResultStr = UpdateResultToStr(_updateResult);
                                 }
                                 else if(progressUpdate != null)
-                                    progressUpdate(_ProgressMin, _ProgressMax, ++_progressValue, _currentUpdateModule, (++currentLine * 50.0) / lines.Count());
+                                    cancelled = progressUpdate(_ProgressMin, _ProgressMax, ++_progressValue, _currentUpdateModule, (++currentLine * 50.0) / lines.Count());
                             }
                         }
                         if (!processSucceeded)

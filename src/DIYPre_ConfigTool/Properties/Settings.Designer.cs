@@ -12,5 +12,14 @@ namespace DIYPre_ConfigTool.Properties {
                 return defaultInstance;
             }
         }
+        
+        [global::System.Configuration.ApplicationScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("https://updates.example/")]
+        public string UpdateBaseUrl {
+            get {
+                return ((string)(this["UpdateBaseUrl"]));
+            }
+        }
     }
 }
