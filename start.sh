@@ -9,7 +9,7 @@ out="$here/src/DIYPre_ConfigTool/bin/Release/net48"
 served="$(mktemp -d)"
 python3 -c 'import glob, os, sys, zipfile
 with zipfile.ZipFile(sys.argv[1] + "/DiyPreAmp.zip", "w") as z:
-    for f in sorted(glob.glob(sys.argv[2] + "/*")): z.write(f, os.path.basename(f))' "$served" "$here/stubs/bundle"
+    for f in sorted(glob.glob(sys.argv[2] + "/*.upd") + glob.glob(sys.argv[2] + "/*.hex")): z.write(f, os.path.basename(f))' "$served" "$here/stubs/bundle"
 port=$(python3 -c 'import socket; s = socket.socket(); s.bind(("127.0.0.1", 0)); print(s.getsockname()[1])')
 python3 -m http.server "$port" --bind 127.0.0.1 --directory "$served" >/dev/null 2>&1 &
 server=$!
