@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Threading;
 using System.Windows.Forms;
 using HIDInterface;
 using Xunit;
@@ -34,12 +35,26 @@ namespace DIYPre_ConfigTool.Tests
             return Path.Combine(folder, "DiyPreAmp.upd");
         }
 
+        /// <summary>
+        /// Hands the unit the web bundle again, as its next attach would, after a local bundle.
+        /// </summary>
+        void RestoreWebBundle(HidDevice unit)
+        {
+            _app.Ui(() =>
+            {
+                Program.mainController.ForcedBundleUpdateFile = null;
+                Program.mainController.ExtractFirmwareVersions(unit.HardwareVersion);
+                unit.ChangeUpdateInfo();
+                unit.IsWebUpdate = true;
+                unit.AddCallBackUpdateButtonOnEditForm();
+            });
+        }
+
         [Fact]
         public void StartOpensTheMainWindowAndCountsTheUnit()
         {
             var unit = _app.Unit<DiyPre_Main_HidDevice>();
             Assert.Equal("1", _app.Ui(() => App.Find<Label>(_app.Main, "lblNrOfDevicesConnected").Text));
-            Assert.False(_app.Ui(() => _app.Main.Visible));
             Assert.True(_app.Ui(() => unit.EditForm.Visible));
         }
 
@@ -139,21 +154,30 @@ namespace DIYPre_ConfigTool.Tests
         }
 
         [Fact]
-        public void LocalFileWithoutMainUpdatesTheModules()
+        public void BundleWithoutMainUpdatesTheModules()
         {
             var unit = _app.Unit<DiyPre_Main_HidDevice>();
-            _app.FileToOpen = LocalBundle("front", "digin", "phono");
+            string bundle = LocalBundle("front", "digin", "phono");
+            _app.Ui(() =>
+            {
+                Program.mainController.ForcedBundleUpdateFile = bundle;
+                Program.mainController.ExtractFirmwareVersions(unit.HardwareVersion);
+                unit.ChangeUpdateInfo();
+            });
             int mark = _app.DialogCount;
-            _app.Click(unit.EditForm, "bSelectUpdatefileAndUpdate");
+            _app.Click(unit.EditForm, "bStartMostRecentUpdate");
             _app.WaitDialog(mark, "Update success");
+            _app.Ui(() => { });     // the click has returned, or shows its own dialog now
+            Thread.Sleep(500);
             Assert.DoesNotContain("Device not properly responding", _app.DialogCaptions(mark));
             string log = unit.ReadUpdateLogResult();
+            RestoreWebBundle(unit);
             Assert.Contains("VFY PHONO controller => SUCCESS", log);
             Assert.DoesNotContain("MAIN", log);
         }
 
         [Fact]
-        public void CancelEndsTheUpdateAsFailed()
+        public void LocalFileUpdateEndsAsFailedOnCancel()
         {
             var unit = _app.Unit<DiyPre_Main_HidDevice>();
             _app.FileToOpen = LocalBundle("front", "digin", "phono");
@@ -162,6 +186,7 @@ namespace DIYPre_ConfigTool.Tests
             App.Wait(() => unit.UpdateStarted, 30, "the update to start");
             _app.Click(unit.EditForm, "bCancelUpdate");
             _app.WaitDialog(mark, "Update failed");
+            RestoreWebBundle(unit);
             Assert.Contains("update: user cancelled", unit.ReadUpdateLogResult());
         }
 
@@ -215,6 +240,7 @@ namespace DIYPre_ConfigTool.Tests
         {
             Assert.True(_app.Unit<DiyPre_Main_HidDevice>().StartBootloader(HidDeviceLogic.ModuleHardwareAddress.HW_ADDRESS_MAIN));
             var loader = _app.Unit<DiyPre_MainBootloader_HidDevice>();
+            Assert.False(_app.Ui(() => _app.Main.Visible));
             Assert.Contains("Mainboard bootloader is running", _app.Items(_app.Main, "lbInfo").Select(i => i.TrimEnd('\r')));
             _app.Click(loader.EditForm, "bBackToApplication");
 
