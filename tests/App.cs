@@ -116,7 +116,7 @@ namespace DIYPre_ConfigTool.Tests
                         }
                     });
                 }
-                catch (Exception) when (_closed) { }
+                catch (Exception) when (_closed) { return; }
             }
         }
 
@@ -136,9 +136,15 @@ namespace DIYPre_ConfigTool.Tests
         /// </summary>
         public string WaitDialog(int since, string caption, int seconds = 90)
         {
-            string text = null;
-            Wait(() => { lock (_dialogs) text = _dialogs.Skip(since).FirstOrDefault(d => d[0] == caption)?[1]; return text != null; }, seconds, "the dialog '" + caption + "'");
-            return text;
+            var until = DateTime.Now.AddSeconds(seconds);
+            while (true)
+            {
+                string text;
+                lock (_dialogs) text = _dialogs.Skip(since).FirstOrDefault(d => d[0] == caption)?[1];
+                if (text != null) return text;
+                Assert.True(DateTime.Now < until, $"timed out waiting for the dialog '{caption}'; shown: " + string.Join(", ", DialogCaptions(since)));
+                Thread.Sleep(100);
+            }
         }
 
         public string[] DialogCaptions(int since)
@@ -198,8 +204,8 @@ namespace DIYPre_ConfigTool.Tests
         public void Dispose()
         {
             var scanner = Program.mainController.HIDDriver;
-            Ui(() => Main.Close());
             _closed = true;
+            Ui(() => { Main.Show(); Main.Close(); });     // as a user closes it
             Assert.True(_ui.Join(10000), "the program did not end when its main window closed");
             Assert.False(scanner.IsScanning);
             Assert.Empty(scanner.HidDevices);

@@ -40,6 +40,7 @@ namespace DIYPre_ConfigTool.Tests
         /// </summary>
         void RestoreWebBundle(HidDevice unit)
         {
+            App.Wait(() => unit.BundleUpdateFilename == "", 30, "the update to end");    // RemoveCacheData ends it
             _app.Ui(() =>
             {
                 Program.mainController.ForcedBundleUpdateFile = null;
@@ -167,11 +168,10 @@ namespace DIYPre_ConfigTool.Tests
             int mark = _app.DialogCount;
             _app.Click(unit.EditForm, "bStartMostRecentUpdate");
             _app.WaitDialog(mark, "Update success");
-            _app.Ui(() => { });     // the click has returned, or shows its own dialog now
-            Thread.Sleep(500);
-            Assert.DoesNotContain("Device not properly responding", _app.DialogCaptions(mark));
             string log = unit.ReadUpdateLogResult();
             RestoreWebBundle(unit);
+            Thread.Sleep(500);      // the click has returned, or shows its own dialog now
+            Assert.DoesNotContain("Device not properly responding", _app.DialogCaptions(mark));
             Assert.Contains("VFY PHONO controller => SUCCESS", log);
             Assert.DoesNotContain("MAIN", log);
         }
