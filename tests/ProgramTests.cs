@@ -164,6 +164,7 @@ namespace DIYPre_ConfigTool.Tests
                 Program.mainController.ForcedBundleUpdateFile = bundle;
                 Program.mainController.ExtractFirmwareVersions(unit.HardwareVersion);
                 unit.ChangeUpdateInfo();
+                unit.AddCallBackUpdateButtonOnEditForm();
             });
             int mark = _app.DialogCount;
             _app.Click(unit.EditForm, "bStartMostRecentUpdate");
@@ -254,7 +255,8 @@ namespace DIYPre_ConfigTool.Tests
 
             Assert.True(loader.Warmstart());    // as cycling the mains power restarts the unit
             var unit = _app.Unit<DiyPre_Main_HidDevice>();
-            _app.Ui(() => unit.mainUpdateOnly = false);     // as a restart of the program leaves it
+            unit.mainUpdateOnly = false;     // as a restart of the program leaves it
+            RestoreWebBundle(unit);
         }
     }
 }
