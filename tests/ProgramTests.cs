@@ -36,7 +36,8 @@ namespace DIYPre_ConfigTool.Tests
         }
 
         /// <summary>
-        /// Hands the unit the web bundle again, as its next attach would, after a local bundle.
+        /// Hands the unit window the web bundle again, as its next attach would, after a local
+        /// bundle or a recovery has left it on another.
         /// </summary>
         void RestoreWebBundle(HidDevice unit)
         {
