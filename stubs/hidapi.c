@@ -27,6 +27,9 @@
 #define MAX_RECORD_LEN 64
 #define MAX_LOG 256
 #define AWAY_MSECS 1500
+#define PATH "standin:diy-pre"
+#define MANUFACTURER "DIY-PRE stand-in"
+#define PRODUCT "DIY-PRE preamplifier"
 
 /* Laid out as hid_device_info in src/HIDInterface/DataStructures.cs. */
 struct hid_device_info {
@@ -154,9 +157,8 @@ static int module_of_config_address(int address)
 
 static unsigned char status_byte(int m)
 {
-    unsigned char s = 0;
     if (!modules[m].present) return 0;
-    s = 0x80 | (modules[m].in_bootloader ? 0x01 : 0);
+    unsigned char s = 0x80 | (modules[m].in_bootloader ? 0x01 : 0);
     if (m == FRONT) s |= 0x02;              /* Bluetooth module */
     if (m == MAIN && bus_master) s |= 0x20;
     return s;
@@ -372,13 +374,13 @@ struct hid_device_info *hid_enumerate(unsigned short vendor_id, unsigned short p
     check_back();
     if (on_bus && (vendor_id == 0 || vendor_id == VENDOR_ID) && (product_id == 0 || product_id == PRODUCT_ID)) {
         info = calloc(1, sizeof *info);
-        info->path = copy("standin:diy-pre");
+        info->path = copy(PATH);
         info->vendor_id = VENDOR_ID;
         info->product_id = PRODUCT_ID;
         info->serial_number = copy(serial_on_bus());
         info->release_number = 0x0100;
-        info->manufacturer_string = copy("DIY-PRE stand-in");
-        info->product_string = copy("DIY-PRE preamplifier");
+        info->manufacturer_string = copy(MANUFACTURER);
+        info->product_string = copy(PRODUCT);
     }
     pthread_mutex_unlock(&lock);
     return info;
@@ -403,7 +405,7 @@ hid_device *hid_open_path(const char *path)
     pthread_mutex_lock(&lock);
     start_unit();
     check_back();
-    if (on_bus && path && strcmp(path, "standin:diy-pre") == 0) {
+    if (on_bus && path && strcmp(path, PATH) == 0) {
         dev = calloc(1, sizeof *dev);
         dev->generation = generation;
     }
@@ -468,12 +470,12 @@ static int copy_string(const char *s, char *buffer, unsigned int maxlen)
 
 int hid_get_manufacturer_string(hid_device *dev, char *buffer, unsigned int maxlen)
 {
-    return dev ? copy_string("DIY-PRE stand-in", buffer, maxlen) : -1;
+    return dev ? copy_string(MANUFACTURER, buffer, maxlen) : -1;
 }
 
 int hid_get_product_string(hid_device *dev, char *buffer, unsigned int maxlen)
 {
-    return dev ? copy_string("DIY-PRE preamplifier", buffer, maxlen) : -1;
+    return dev ? copy_string(PRODUCT, buffer, maxlen) : -1;
 }
 
 int hid_get_serial_number_string(hid_device *dev, char *buffer, unsigned int maxlen)
