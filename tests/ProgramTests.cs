@@ -41,7 +41,7 @@ namespace DIYPre_ConfigTool.Tests
         /// </summary>
         void RestoreWebBundle(HidDevice unit)
         {
-            App.Wait(() => unit.BundleUpdateFilename == "", 30, "the update to end");    // RemoveCacheData ends it
+            App.Wait(() => string.IsNullOrEmpty(unit.BundleUpdateFilename), 30, "the update to end");    // RemoveCacheData ends it
             _app.Ui(() =>
             {
                 Program.mainController.ForcedBundleUpdateFile = null;
@@ -176,6 +176,31 @@ namespace DIYPre_ConfigTool.Tests
             Assert.DoesNotContain("Device not properly responding", _app.DialogCaptions(mark));
             Assert.Contains("VFY PHONO controller => SUCCESS", log);
             Assert.DoesNotContain("MAIN", log);
+        }
+
+        [Fact]
+        public void WithoutABundleTheWebButtonIsDisabled()
+        {
+            var unit = _app.Unit<DiyPre_Main_HidDevice>();
+            string bundle = Path.Combine(_app.BundleFolder, "DiyPreAmp.upd");
+            File.Move(bundle, bundle + ".away");
+            try
+            {
+                _app.Ui(() =>
+                {
+                    Program.mainController.ExtractFirmwareVersions(unit.HardwareVersion);
+                    unit.ChangeUpdateInfo();
+                    unit.AddCallBackUpdateButtonOnEditForm();
+                });
+                var button = _app.Ui(() => App.Find<Button>(unit.EditForm, "bStartMostRecentUpdate"));
+                Assert.Equal("No web-update available", _app.Ui(() => button.Text));
+                Assert.False(_app.Ui(() => button.Enabled));
+            }
+            finally
+            {
+                File.Move(bundle + ".away", bundle);
+                RestoreWebBundle(unit);
+            }
         }
 
         [Fact]

@@ -185,8 +185,8 @@ namespace DIYPre_ConfigTool
 
         public void ShowUpdateButton()
         {
-            // An empty BundleFilePath means no bundle is known, so the button is disabled.
-            if (!String.IsNullOrEmpty(_Owner.BundleFilePath))
+            // An empty BundleUpdateFilename means no bundle is known, so the button is disabled.
+            if (!String.IsNullOrEmpty(_Owner.BundleUpdateFilename))
             {
 
                 if (_Owner.IsWebUpdate)

@@ -85,7 +85,7 @@ namespace DIYPre_ConfigTool
             // start process if update in progress
             StartUpdateTimer.Enabled = _Owner.UpdateStarted;
 
-            if (string.IsNullOrEmpty(_Owner.BundleFilePath))
+            if (string.IsNullOrEmpty(_Owner.BundleUpdateFilename))
             {
                 bStartMostRecentUpdate.Enabled = false;
             }
