@@ -42,12 +42,21 @@ namespace DIYPre_ConfigTool.Tests
         void RestoreWebBundle(HidDevice unit)
         {
             App.Wait(() => string.IsNullOrEmpty(unit.BundleUpdateFilename), 30, "the update to end");    // RemoveCacheData ends it
+            unit.IsWebUpdate = true;
+            HandBundle(unit, null);
+        }
+
+        /// <summary>
+        /// Has the program read the bundle again, the given local .upd or (null) the web bundle,
+        /// and hand it to the unit window.
+        /// </summary>
+        void HandBundle(HidDevice unit, string forcedBundle)
+        {
             _app.Ui(() =>
             {
-                Program.mainController.ForcedBundleUpdateFile = null;
+                Program.mainController.ForcedBundleUpdateFile = forcedBundle;
                 Program.mainController.ExtractFirmwareVersions(unit.HardwareVersion);
                 unit.ChangeUpdateInfo();
-                unit.IsWebUpdate = true;
                 unit.AddCallBackUpdateButtonOnEditForm();
             });
         }
@@ -160,13 +169,7 @@ namespace DIYPre_ConfigTool.Tests
         {
             var unit = _app.Unit<DiyPre_Main_HidDevice>();
             string bundle = LocalBundle("front", "digin", "phono");
-            _app.Ui(() =>
-            {
-                Program.mainController.ForcedBundleUpdateFile = bundle;
-                Program.mainController.ExtractFirmwareVersions(unit.HardwareVersion);
-                unit.ChangeUpdateInfo();
-                unit.AddCallBackUpdateButtonOnEditForm();
-            });
+            HandBundle(unit, bundle);
             int mark = _app.DialogCount;
             _app.Click(unit.EditForm, "bStartMostRecentUpdate");
             _app.WaitDialog(mark, "Update success");
@@ -186,12 +189,7 @@ namespace DIYPre_ConfigTool.Tests
             File.Move(bundle, bundle + ".away");
             try
             {
-                _app.Ui(() =>
-                {
-                    Program.mainController.ExtractFirmwareVersions(unit.HardwareVersion);
-                    unit.ChangeUpdateInfo();
-                    unit.AddCallBackUpdateButtonOnEditForm();
-                });
+                HandBundle(unit, null);
                 var button = _app.Ui(() => App.Find<Button>(unit.EditForm, "bStartMostRecentUpdate"));
                 Assert.Equal("No web-update available", _app.Ui(() => button.Text));
                 Assert.False(_app.Ui(() => button.Enabled));
