@@ -1,6 +1,8 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
@@ -79,6 +81,22 @@ namespace DIYPre_ConfigTool.Tests
                 {
                     Assert.True(File.Exists(Path.Combine(folder, file)), file + " in " + folder);
                 }
+            }
+
+            // A server that never answers: the fetch times out and reports false, so the scanner
+            // still starts.
+            var silent = new TcpListener(IPAddress.Loopback, 0);
+            silent.Start();
+            string url = Properties.Settings.Default.UpdateBaseUrl;
+            Properties.Settings.Default["UpdateBaseUrl"] = $"http://127.0.0.1:{((IPEndPoint)silent.LocalEndpoint).Port}/";
+            try
+            {
+                Assert.False(MainController.readReleaseFile(Path.GetTempPath(), "DiyPreAmp.zip").Result);
+            }
+            finally
+            {
+                Properties.Settings.Default["UpdateBaseUrl"] = url;
+                silent.Stop();
             }
         }
 
@@ -271,9 +289,43 @@ namespace DIYPre_ConfigTool.Tests
 
             Assert.True(_app.Unit<DiyPre_Main_HidDevice>().StartBootloader(HidDeviceLogic.ModuleHardwareAddress.HW_ADDRESS_MAIN));
             loader = _app.Unit<DiyPre_MainBootloader_HidDevice>();
-            loader.mainUpdateOnly = true;   // as the attach of an interrupted update sets it
+            var form = loader.EditForm;
+            bool Enabled(string button) => _app.Ui(() => App.Find<Button>(form, button).Enabled);
+
+            // A bundle without a MAIN step for this unit updates nothing, and says so.
+            HandBundle(loader, LocalBundle());
             int mark = _app.DialogCount;
-            _app.Click(loader.EditForm, "bStartMostRecentUpdate");
+            _app.Click(form, "bStartMostRecentUpdate");
+            _app.WaitDialog(mark, "Update failed");
+            Assert.True(Enabled("bSelectFile"));
+
+            // A MAIN-only recovery can be cancelled, and is then not reported as a success.
+            loader.mainUpdateOnly = true;   // as the attach of an interrupted update sets it
+            string bundle = LocalBundle("main");
+            File.WriteAllLines(Path.Combine(Path.GetDirectoryName(bundle), "main.hex"), new[] { UpdateRuleTests.Record(0, 0x81, 0x10) }
+                .Concat(Enumerable.Range(0, 3000).Select(i => UpdateRuleTests.Record(i, 0, 1, 2, 3, 4))).Concat(new[] { UpdateRuleTests.Record(0, 1) }));
+            _app.FileToOpen = bundle;
+            mark = _app.DialogCount;
+            _app.Click(form, "bSelectFile");
+            App.Wait(() => Enabled("bCancelUpdate") && !Enabled("bSelectFile"), 30, "the update to start");
+            _app.Click(form, "bCancelUpdate");
+            _app.WaitDialog(mark, "Update failed");
+            Assert.DoesNotContain("Main module update success", _app.DialogCaptions(mark));
+            Assert.Contains("update: user cancelled", loader.ReadUpdateLogResult());
+
+            // Without auto reboot, a MAIN update leaves the unit in its bootloader.
+            loader.mainUpdateOnly = false;
+            HandBundle(loader, null);
+            _app.Ui(() => App.Find<CheckBox>(form, "cbAutoRebootAfterUpdate").Checked = false);
+            _app.Ui(() => App.Find<Button>(form, "bStartMostRecentUpdate").PerformClick());
+            Assert.True(Enabled("bSelectFile"));
+            Assert.Contains("VFY MAIN controller => SUCCESS", loader.ReadUpdateLogResult());
+            Thread.Sleep(500);
+            Assert.True(loader.IsConnected);
+
+            loader.mainUpdateOnly = true;
+            mark = _app.DialogCount;
+            _app.Click(form, "bStartMostRecentUpdate");
             _app.WaitDialog(mark, "Main module update success");
             Assert.Contains("VFY MAIN controller => SUCCESS", loader.ReadUpdateLogResult());
 

@@ -33,7 +33,7 @@ namespace DIYPre_ConfigTool.Tests
             _device.Close();
         }
 
-        static string Record(int address, int type, params byte[] data)
+        internal static string Record(int address, int type, params byte[] data)
         {
             var bytes = new[] { (byte)data.Length, (byte)(address >> 8), (byte)address, (byte)type }.Concat(data).ToArray();
             return ":" + BitConverter.ToString(bytes).Replace("-", "") + ((-bytes.Sum(b => b)) & 0xFF).ToString("X2");
@@ -116,6 +116,8 @@ namespace DIYPre_ConfigTool.Tests
             ini.IniWriteInteger("MAININFO-HW1.0", "NrOfUpdateLines", 12);
             Assert.Equal("main.hex", ini.IniReadString("maininfo-hw1.0", "FILENAME"));
             Assert.Equal(12, ini.IniReadInteger("MAININFO-HW1.0", "NrOfUpdateLines"));
+            ini.IniWriteString("MAININFO-HW1.0", "NrOfUpdateLines", "many");
+            Assert.Equal(7, ini.IniReadInteger("MAININFO-HW1.0", "NrOfUpdateLines", 7));
 
             ini.DeleteKey("MAININFO-HW1.0", "Filename");
             Assert.False(ini.KeyExists("MAININFO-HW1.0", "Filename"));

@@ -368,6 +368,14 @@ namespace DIYPre_ConfigTool
                 _Owner.LastUpdateResultStr = "Unable to contact front panel";
                 updateFailure = true;
             }
+            // Still set only when the update failed before any module was sent, so EndUpdate has
+            // not run: the buttons come back and a new update can start.
+            if (_Owner.UpdateStarted)
+            {
+                bSelectUpdatefileAndUpdate.Enabled = true;
+                bStartMostRecentUpdate.Enabled = true;
+                _Owner.UpdateStarted = false;
+            }
             _Owner.RemoveCacheData();
 
             return !updateFailure;

@@ -197,7 +197,7 @@ namespace DIYPre_ConfigTool
                         _Owner.ShowFrontInfo("MAIN update", "Busy...", "", 2, true, HidDeviceLogic.LabelAlignment.AL_CENTER);
                         gbUpdate.Text = "Update info: MAIN module";
 
-                        AutoUpdate(openFileDialog.FileName);
+                        AutoUpdate(openFileDialog.FileName, cbAutoRebootAfterUpdate.Checked);
                     }
                 }
             }
@@ -291,6 +291,7 @@ namespace DIYPre_ConfigTool
             {
                 // update main module
                 gbUpdate.Text = "Update info: MAIN module";
+                bCancelUpdate.Enabled = true;
                 if (!_Owner.BundleUpdate(new HidDeviceLogic.updateProgress(this.UpdateProgressCallback)))
                 {
                     UpdateSuccess = true;
@@ -314,7 +315,7 @@ namespace DIYPre_ConfigTool
                          );
                     }
                 }
-                else
+                else if (UpdateSuccess == false)
                 {
                     _Owner.ShowFrontInfo(">Update finished<", "Please cycle", "mains power", 3, false, HidDeviceLogic.LabelAlignment.AL_CENTER);
                     MessageBox.Show(
@@ -324,6 +325,13 @@ namespace DIYPre_ConfigTool
                              );
 
                 }
+            }
+            else
+            {
+                // No MAIN step was found, so nothing was updated: this counts as a failure.
+                _Owner.LastUpdateResult = HidDeviceLogic.UpdateResult.CCMD_WRONG_FILE_TYPE;
+                UpdateSuccess = true;
+                autoreboot = false;
             }
 
             // After a successful auto reboot the controls stay disabled, as the device is expected
@@ -412,7 +420,7 @@ namespace DIYPre_ConfigTool
         private void bStartMostRecentUpdate_Click(object sender, EventArgs e)
         {
             // Combines the folder and file name; this throws if either one is null.
-            AutoUpdate(Path.Combine(_Owner.BundleFilePath, _Owner.BundleUpdateFilename));
+            AutoUpdate(Path.Combine(_Owner.BundleFilePath, _Owner.BundleUpdateFilename), cbAutoRebootAfterUpdate.Checked);
         }
 
         private void EditDIYPREAMPMainBootloader_Load(object sender, EventArgs e)

@@ -101,10 +101,10 @@ namespace DIYPre_ConfigTool
     /// </summary>
     private string CreateKey(UInt16 vendorId, UInt16 productId, string serialNumber)
     {
-      // A serial number shorter than five characters throws here.
+      // A serial number of four characters or fewer is used whole.
       if (serialNumber != null)
       {
-        string ser = serialNumber.Substring(0, 4) + serialNumber.Substring(5);
+        string ser = serialNumber.Length > 4 ? serialNumber.Remove(4, 1) : serialNumber;
         return $"{vendorId:X4}.{productId:X4}.{ser}"; ;
       }
       // Devices without a serial number all share this one key, so their saved states overwrite
@@ -131,9 +131,8 @@ namespace DIYPre_ConfigTool
       {
         if (serialNumber != null)
         {
-          // A 'B' as the fifth serial character marks the mainboard bootloader; this throws on
-          // serial numbers shorter than five characters.
-          if (serialNumber.Substring(4, 1) == "B")
+          // A 'B' as the fifth serial character marks the mainboard bootloader.
+          if (serialNumber.Length >= 5 && serialNumber.Substring(4, 1) == "B")
           {
             dev = new DiyPre_MainBootloader_HidDevice(deviceHandle, vendorId, productId, path, usbPacketLen);
           }
@@ -216,9 +215,7 @@ namespace DIYPre_ConfigTool
     {
       foreach (DIYPre_ConfigTool.ParameterPassClass par in _parameterPassList)
       {
-        // The match is a substring test, not equality: a stored key contained in the given key
-        // counts as a hit, and the first such entry is returned.
-        if (key.Contains(par.Key))
+        if (key.Equals(par.Key))
         {
           return par;
         }
@@ -231,7 +228,7 @@ namespace DIYPre_ConfigTool
       // Removes only the first match; AddParamToList relies on there being at most one.
       for(int i = 0; i < _parameterPassList.Count; i++)
       {
-        if (key.Contains(_parameterPassList[i].Key))
+        if (key.Equals(_parameterPassList[i].Key))
         {
           _parameterPassList.RemoveAt(i);
           return true;
@@ -249,8 +246,8 @@ namespace DIYPre_ConfigTool
     }
 
     /// <summary>
-    /// Called from the scan thread. Without a sync context, the handler runs on that thread and
-    /// must not touch controls.
+    /// Called from the scan thread. Without a sync context, the state is saved or restored and the
+    /// handler runs on that thread, and must not touch controls.
     /// </summary>
     protected override void CallBackAttachDetach(HidDeviceLogic device, AttachDetachEnum state)
     {
@@ -264,7 +261,7 @@ namespace DIYPre_ConfigTool
         }
         else
         {
-          _MainThreadCallbackAttachDetachEvent(device, state);
+          SynchAttachDetach(new AttachDetachInfo(device, state));
         }
       }
     }

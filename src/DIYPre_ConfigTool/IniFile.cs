@@ -33,7 +33,8 @@ namespace DIYPre_ConfigTool {
     public int IniReadInteger(string Section, string Key, int defaultValue = -1) {
       StringBuilder temp = new StringBuilder(255);
       GetPrivateProfileString(Section, Key, defaultValue.ToString(), temp, 255, path);
-      return int.Parse(temp.ToString());
+      int value;
+      return int.TryParse(temp.ToString(), out value) ? value : defaultValue;
     }
 
     public void DeleteKey(string Section, string Key) {

@@ -134,7 +134,7 @@ namespace DIYPre_ConfigTool {
             }
           }
         }
-      } catch(HttpRequestException) {
+      } catch(Exception e) when (e is HttpRequestException || e is OperationCanceledException || e is IOException) {
         retVal = false;
       }
       return retVal;

@@ -254,7 +254,7 @@ namespace DIYPre_ConfigTool
         case AttachDetachEnum.AD_DETACHED:
           // A detach during a module update counts as an interruption. A main-module detach does
           // not, because that update itself re-enumerates the unit.
-          if (_updateStarted && device.CurrentUpdateModule != HidDeviceLogic.ModuleHardwareAddress.HW_ADDRESS_MAIN)
+          if (_updateStarted && device.UpdateStarted && device.CurrentUpdateModule != HidDeviceLogic.ModuleHardwareAddress.HW_ADDRESS_MAIN)
           {
             _updateInterrupted = true;
           }
@@ -264,6 +264,7 @@ namespace DIYPre_ConfigTool
           Program.mainController.PcbSerialnumber = "";
           edSerialNumber.Enabled = true;
           Show();
+          MainForm_Shown(this, EventArgs.Empty);
           break;
       }
 
@@ -320,8 +321,8 @@ namespace DIYPre_ConfigTool
     }
 
     /// <summary>
-    /// Shown fires only the first time the form is shown, so this warning only appears if an
-    /// interruption was flagged before then.
+    /// Shown fires only the first time the form is shown, so the detach that shows the form again
+    /// calls this too.
     /// </summary>
     private void MainForm_Shown(object sender, EventArgs e)
     {
