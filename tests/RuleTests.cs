@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Threading;
 using HIDInterface;
 using Xunit;
 using static HIDInterface.HidDeviceLogic;
@@ -71,6 +72,16 @@ namespace DIYPre_ConfigTool.Tests
         }
 
         [Fact]
+        public void MemoryWritesStopAtARecordThatFails()
+        {
+            string good = Record(0, 0, 1, 2, 3, 4);
+            string file = Path.Combine(_folder, "spi.hex");
+            File.WriteAllLines(file, new[] { good, good.Substring(0, good.Length - 2) + "00", good });
+            Assert.False(_device.SetFrontSPImemory(file));
+            Assert.False(_device.SetDIGINSPImemory(file));
+        }
+
+        [Fact]
         public void BundlesLackingWhatTheUpdateNeedsAreRefused()
         {
             string bundle = Bundle("FRONTINFO", "absent.hex");
@@ -103,6 +114,23 @@ namespace DIYPre_ConfigTool.Tests
             var createKey = typeof(HidScanner).GetMethod("CreateKey", BindingFlags.NonPublic | BindingFlags.Instance);
             Assert.Equal("345E.07D0.0505123", createKey.Invoke(scanner, new object[] { (ushort)0x345E, (ushort)0x07D0, "0505A123" }));
             Assert.Equal("345E.07D0.0505123", createKey.Invoke(scanner, new object[] { (ushort)0x345E, (ushort)0x07D0, "0505B123" }));
+        }
+
+        [Fact]
+        public void ScanThreadHasEndedWhenScanningStopsOrTheScannerCloses()
+        {
+            var scanner = new HidScannerLogic(new List<UsbScanFilter> { new UsbScanFilter(0x345E, 0x7D0) }, null);
+            var thread = typeof(HidScannerLogic).GetField("_scannerThread", BindingFlags.NonPublic | BindingFlags.Instance);
+            scanner.StartAsyncScan();
+            var first = (Thread)thread.GetValue(scanner);
+            scanner.StopAsyncScan();
+            scanner.StartAsyncScan();
+            bool firstAlive = first.IsAlive;
+            var second = (Thread)thread.GetValue(scanner);
+            scanner.Close();
+            Assert.False(firstAlive);
+            Assert.False(second.IsAlive);
+            Assert.Empty(scanner.HidDevices);
         }
 
         [Fact]

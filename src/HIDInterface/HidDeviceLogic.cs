@@ -617,10 +617,14 @@ namespace HIDInterface
                         else if (read_result < 0)
                         {
                             // A negative read result is treated as device loss. The handle is
-                            // cleared so IsConnected turns false and the loop falls back to
-                            // sleeping.
-                            this._deviceConnected = false;
-                            this._deviceHandle = IntPtr.Zero;
+                            // closed and cleared so IsConnected turns false and the loop falls
+                            // back to sleeping; the lock keeps a send from using it meanwhile.
+                            lock (sendUsbLock)
+                            {
+                                HidApi.hid_close(this._deviceHandle);
+                                this._deviceConnected = false;
+                                this._deviceHandle = IntPtr.Zero;
+                            }
                         }
 
                 } else
@@ -1139,8 +1143,8 @@ namespace HIDInterface
         {
             int statusRes = RetrieveBoardStatus(hwAddress);
 
-            // When RetrieveBoardStatus returns -1, all bits are set and this reports true.
-            return (statusRes & 0x20) != 0;
+            // When RetrieveBoardStatus returns -1 (no reply), this reports false.
+            return statusRes >= 0 && (statusRes & 0x20) != 0;
         }
 
         public bool HasBluetoothModule()
@@ -2369,15 +2373,18 @@ namespace HIDInterface
                                 result = true;
                                 for (int i = 0; i < lines.Count; i++)
                                 {
-                                    // Send results do not change result, so the method reports
-                                    // true once sending starts, whatever the replies.
-                                    if (this.SendUpdateHexLine(ModuleHardwareAddress.HW_ADDRESS_FRONT, lines[i], true) == UpdateResult.CCMD_OK)
+                                    // The first record that fails to send or is refused ends the
+                                    // sending, and the method reports false.
+                                    if (this.SendUpdateHexLine(ModuleHardwareAddress.HW_ADDRESS_FRONT, lines[i], true) != UpdateResult.CCMD_OK)
                                     {
-                                        result = true;
+                                        result = false;
+                                        break;
                                     }
                                 }
                             }
                         }
+                        else
+                            result = false;
 
                     }
                     else
@@ -2455,13 +2462,16 @@ namespace HIDInterface
                                 result = true;
                                 for (int i = 0; i < lines.Count; i++)
                                 {
-                                    if (this.SendUpdateHexLine(ModuleHardwareAddress.HW_ADDRESS_DIGIN, lines[i], true) == UpdateResult.CCMD_OK)
+                                    if (this.SendUpdateHexLine(ModuleHardwareAddress.HW_ADDRESS_DIGIN, lines[i], true) != UpdateResult.CCMD_OK)
                                     {
-                                        result = true;
+                                        result = false;
+                                        break;
                                     }
                                 }
                             }
                         }
+                        else
+                            result = false;
 
                     }
                     else
@@ -2476,12 +2486,11 @@ namespace HIDInterface
         }
 
         /// <summary>
-        /// Both semaphores are static, with a maximum count of 1. They are shared by every
-        /// HidDeviceLogic instance, so concurrent read-after-write calls on two devices can consume
-        /// each other's signals.
+        /// Both semaphores have a maximum count of 1. Each HidDeviceLogic instance has its own, so
+        /// read-after-write calls on two devices cannot consume each other's signals.
         /// </summary>
-        private static SemaphoreSlim _dataPacketReceived = new SemaphoreSlim(0,1);
-        private static SemaphoreSlim _dataPacketTransmit = new SemaphoreSlim(0,1);
+        private SemaphoreSlim _dataPacketReceived = new SemaphoreSlim(0,1);
+        private SemaphoreSlim _dataPacketTransmit = new SemaphoreSlim(0,1);
     }
 
     public static class ModuleHardwareAddressExtensions

@@ -102,13 +102,13 @@ namespace HIDInterface
 
 
         /// <summary>
-        /// Only calls hid_enumerate and always returns true; it never frees the list or looks at
-        /// the result.
+        /// Returns whether hid_enumerate finds any device with this VID/PID; the list is freed.
         /// </summary>
         public static bool ScanOnce(ushort vid, ushort pid)
         {
             IntPtr start = HidApi.hid_enumerate(vid, pid);
-            return true;
+            HidApi.hid_free_enumeration(start);
+            return start != IntPtr.Zero;
         }
 
         public void StartAsyncScan()
@@ -124,12 +124,13 @@ namespace HIDInterface
         }
 
         /// <summary>
-        /// Only clears the flag; the thread exits after finishing its current pass and sleep, so it
-        /// may still raise one more callback and touch the list after this returns.
+        /// Clears the flag and waits for the thread to finish its current pass and sleep, so no
+        /// scan touches the list after this returns.
         /// </summary>
         public void StopAsyncScan()
         {
             _asyncScanOn = false;
+            _scannerThread?.Join();
         }
 
         public bool SendUsbCommand(HidDeviceLogic hidDevice, ref byte[] outBuf)
@@ -155,8 +156,8 @@ namespace HIDInterface
         }
 
         /// <summary>
-        /// The scan thread may still be running when the list is emptied here, since StopAsyncScan
-        /// does not wait for it.
+        /// The scan thread has ended when the list is emptied here, since StopAsyncScan waits for
+        /// it.
         /// </summary>
         public void Close()
         {
