@@ -279,10 +279,6 @@ namespace DIYPre_ConfigTool
                     UpdateSuccess = true;
                     autoreboot = false;
                 }
-                else
-                {
-                    bCancelUpdate.Enabled = true;
-                }
 
             }
 
