@@ -59,7 +59,7 @@ namespace DIYPre_ConfigTool.Tests
                 Program.mainController.ForcedBundleUpdateFile = forcedBundle;
                 Program.mainController.ExtractFirmwareVersions(unit.HardwareVersion);
                 unit.ChangeUpdateInfo();
-                unit.AddCallBackUpdateButtonOnEditForm();
+                unit.ShowUpdateButtonOnEditForm();
             });
         }
 

@@ -79,7 +79,7 @@ namespace DIYPre_ConfigTool
             this.bSelectUpdatefileAndUpdate.TabIndex = 14;
             this.bSelectUpdatefileAndUpdate.Text = "Select updatefile and update";
             this.bSelectUpdatefileAndUpdate.UseVisualStyleBackColor = false;
-            this.bSelectUpdatefileAndUpdate.Click += new System.EventHandler(this.button9_Click);
+            this.bSelectUpdatefileAndUpdate.Click += new System.EventHandler(this.bSelectUpdatefileAndUpdate_Click);
             // 
             // gbUpdate
             // 
@@ -244,7 +244,7 @@ namespace DIYPre_ConfigTool
             this.tbRightShiftValue.Size = new System.Drawing.Size(45, 20);
             this.tbRightShiftValue.TabIndex = 37;
             this.tbRightShiftValue.Text = "0000";
-            this.tbRightShiftValue.KeyPress += new System.Windows.Forms.KeyPressEventHandler(this.textBox1_KeyPress);
+            this.tbRightShiftValue.KeyPress += new System.Windows.Forms.KeyPressEventHandler(this.tbShiftValue_KeyPress);
             // 
             // label8
             // 
@@ -288,7 +288,7 @@ namespace DIYPre_ConfigTool
             this.tbLeftShiftValue.Size = new System.Drawing.Size(45, 20);
             this.tbLeftShiftValue.TabIndex = 33;
             this.tbLeftShiftValue.Text = "0000";
-            this.tbLeftShiftValue.KeyPress += new System.Windows.Forms.KeyPressEventHandler(this.textBox1_KeyPress);
+            this.tbLeftShiftValue.KeyPress += new System.Windows.Forms.KeyPressEventHandler(this.tbShiftValue_KeyPress);
             // 
             // label7
             // 

@@ -118,7 +118,7 @@ namespace DIYPre_ConfigTool
             return _abortUpdate;
         }
 
-        private void button9_Click(object sender, EventArgs e)
+        private void bSelectUpdatefileAndUpdate_Click(object sender, EventArgs e)
         {//Firmware update
 
             using (OpenFileDialog ofd = new OpenFileDialog())
@@ -135,7 +135,7 @@ namespace DIYPre_ConfigTool
                     Program.mainController.ForcedBundleUpdateFile = ofd.FileName;
                     Program.mainController.ExtractFirmwareVersions(_Owner.HardwareVersion);
                     _Owner.ChangeUpdateInfo();
-                    _Owner.AddCallBackUpdateButtonOnEditForm();
+                    _Owner.ShowUpdateButtonOnEditForm();
 
                     _Owner.StartUpdateLog();
                     StartUpdate(ofd.FileName);
@@ -685,7 +685,7 @@ namespace DIYPre_ConfigTool
             }
         }
 
-        private void textBox1_KeyPress(object sender, KeyPressEventArgs e)
+        private void tbShiftValue_KeyPress(object sender, KeyPressEventArgs e)
         {
             char c = e.KeyChar;
 

@@ -254,7 +254,7 @@ namespace DIYPre_ConfigTool
             cbAutoRebootAfterUpdate.Enabled = false;
 
 
-            bool UpdateSuccess = false;
+            bool updateFailed = false;
             _abort = false;
             _Owner.StartUpdateLog();
 
@@ -276,7 +276,7 @@ namespace DIYPre_ConfigTool
                         );
                     // A wrong bundle counts as a failure, so the log is written and no reboot is
                     // tried.
-                    UpdateSuccess = true;
+                    updateFailed = true;
                     autoreboot = false;
                 }
 
@@ -290,7 +290,7 @@ namespace DIYPre_ConfigTool
                 bCancelUpdate.Enabled = true;
                 if (!_Owner.BundleUpdate(new HidDeviceLogic.updateProgress(this.UpdateProgressCallback)))
                 {
-                    UpdateSuccess = true;
+                    updateFailed = true;
                     // Resets the step after a failure so the next attempt works it out again from
                     // the bundle.
                     _Owner.CurrentUpdateModule = HidDeviceLogic.ModuleHardwareAddress.HW_ADDRESS_INVALID;
@@ -298,11 +298,11 @@ namespace DIYPre_ConfigTool
                 // now check if we should restart the unit ourselves
                 if (!_Owner.mainUpdateOnly)
                 {
-                    if ((autoreboot == true) && (UpdateSuccess == false))
+                    if ((autoreboot == true) && (updateFailed == false))
                     {
                         _Owner.Warmstart();
                     }
-                    else if (UpdateSuccess == true)
+                    else if (updateFailed == true)
                     {
                         MessageBox.Show(
                             "The main-module update failed\rPlease cycle mains power to reboot the DIYPREAMP and then try again..",
@@ -311,7 +311,7 @@ namespace DIYPre_ConfigTool
                          );
                     }
                 }
-                else if (UpdateSuccess == false)
+                else if (updateFailed == false)
                 {
                     _Owner.ShowFrontInfo(">Update finished<", "Please cycle", "mains power", 3, false, HidDeviceLogic.LabelAlignment.AL_CENTER);
                     MessageBox.Show(
@@ -326,13 +326,13 @@ namespace DIYPre_ConfigTool
             {
                 // No MAIN step was found, so nothing was updated: this counts as a failure.
                 _Owner.LastUpdateResult = HidDeviceLogic.UpdateResult.CCMD_WRONG_FILE_TYPE;
-                UpdateSuccess = true;
+                updateFailed = true;
                 autoreboot = false;
             }
 
             // After a successful auto reboot the controls stay disabled, as the device is expected
             // to leave bootloader mode.
-            if (!((autoreboot == true) && (UpdateSuccess == false)))
+            if (!((autoreboot == true) && (updateFailed == false)))
             {
                 bBackToApplication.Enabled = true;
                 bCancelUpdate.Enabled = true;
@@ -342,7 +342,7 @@ namespace DIYPre_ConfigTool
             }
 
             // write update info to logfile
-            if (UpdateSuccess == true)
+            if (updateFailed == true)
             {
                 _Owner.WriteUpdateLogRecord(_Owner.NewMajorVersion, _Owner.NewMinorVersion, _Owner.NewBuildVersion, _Owner.LastUpdateResult);
                 MessageBox.Show(
@@ -353,7 +353,7 @@ namespace DIYPre_ConfigTool
                     MessageBoxButtons.OK, MessageBoxIcon.Hand);
             }
 
-            return UpdateSuccess;
+            return updateFailed;
 
         }
         #endregion //Form processing

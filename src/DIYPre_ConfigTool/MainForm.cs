@@ -75,15 +75,15 @@ namespace DIYPre_ConfigTool
             txBuf[2] = (byte)DIYUSBQUERYSubCommands.USBQRYSUBCMD_GET_INFO;
             txBuf[3] = (byte)DIYConfigToolSubCommands.CTSC_QUERY;
             float hwVersion;
-            Byte txBld;
+            Byte fwBuild;
             Byte fwMinor;
             Byte fwMajor;
             bool isBluetooth = false;
-            bool mainAppRunningThroughTest;
-            bool frontAppRunningThroughTest;
-            bool digInAppRunningThroughTest;
-            bool phonoAppRunningThroughTest;
-            bool eqAppRunningThroughTest;
+            bool mainBootloaderRunning;
+            bool frontBootloaderRunning;
+            bool digInBootloaderRunning;
+            bool phonoBootloaderRunning;
+            bool eqBootloaderRunning;
 
             // first connect to mainboard
             if (device.ReadAfterWriteUsbCommand(ref txBuf, ref rxBuf, 100))
@@ -93,15 +93,15 @@ namespace DIYPre_ConfigTool
               // are the bundle build, minor and major. The low bit of bytes 6, 12, 19, 24 and 29
               // flags a running bootloader for main, front, digin, phono and EQ.
               hwVersion = HidDeviceLogic.BcdToFloat(rxBuf[4]);
-              txBld = rxBuf[58];
+              fwBuild = rxBuf[58];
               fwMinor = rxBuf[59];
               fwMajor = rxBuf[60];
               isBluetooth = (rxBuf[12] & 0x02) != 0;
-              mainAppRunningThroughTest = (rxBuf[6] & 0x01) != 0;
-              frontAppRunningThroughTest = (rxBuf[12] & 0x01) != 0;
-              digInAppRunningThroughTest = (rxBuf[19] & 0x01) != 0;
-              phonoAppRunningThroughTest = (rxBuf[24] & 0x01) != 0;
-              eqAppRunningThroughTest = (rxBuf[29] & 0x01) != 0;
+              mainBootloaderRunning = (rxBuf[6] & 0x01) != 0;
+              frontBootloaderRunning = (rxBuf[12] & 0x01) != 0;
+              digInBootloaderRunning = (rxBuf[19] & 0x01) != 0;
+              phonoBootloaderRunning = (rxBuf[24] & 0x01) != 0;
+              eqBootloaderRunning = (rxBuf[29] & 0x01) != 0;
 
               float appFwVersion;
               float bootFwVersion;
@@ -148,15 +148,15 @@ namespace DIYPre_ConfigTool
               {
                 lbInfo.Items.Add($"Unable to detect hardware\r");
               }
-              lbInfo.Items.Add($"Loaded bundlefirmware version: v{fwMajor}.{fwMinor}.{txBld}");
+              lbInfo.Items.Add($"Loaded bundlefirmware version: v{fwMajor}.{fwMinor}.{fwBuild}");
 
               Program.mainController.ExtractFirmwareVersions(hwVersion);
 
               // With no forced bundle file, the update is taken to come from the web.
               device.IsWebUpdate = (Program.mainController.ForcedBundleUpdateFile == null);
 
-              device.SetUpdateInfo(hwVersion, appFwVersion, txBld, fwMinor, fwMajor, isBluetooth);
-              device.AddCallBackUpdateButtonOnEditForm();
+              device.SetUpdateInfo(hwVersion, appFwVersion, fwBuild, fwMinor, fwMajor, isBluetooth);
+              device.ShowUpdateButtonOnEditForm();
               Program.mainController.PcbSerialnumber = device.ReadSerialNumberStr();
               // If the unit returns no serial number, the number typed in the text box is used
               // instead.
@@ -185,19 +185,19 @@ namespace DIYPre_ConfigTool
                   }
 
                   StringBuilder str = new StringBuilder();
-                  if (device.ModuleInPreAmp(HidDeviceLogic.ModuleHardwareAddress.HW_ADDRESS_FRONT) && frontAppRunningThroughTest)
+                  if (device.ModuleInPreAmp(HidDeviceLogic.ModuleHardwareAddress.HW_ADDRESS_FRONT) && frontBootloaderRunning)
                   {
                     str.AppendLine("- FRONT bootloader is running");
                   }
-                  if (device.ModuleInPreAmp(HidDeviceLogic.ModuleHardwareAddress.HW_ADDRESS_DIGIN) && digInAppRunningThroughTest)
+                  if (device.ModuleInPreAmp(HidDeviceLogic.ModuleHardwareAddress.HW_ADDRESS_DIGIN) && digInBootloaderRunning)
                   {
                     str.AppendLine("- DIGIN bootloader is running");
                   }
-                  if (device.ModuleInPreAmp(HidDeviceLogic.ModuleHardwareAddress.HW_ADDRESS_PHONO) && phonoAppRunningThroughTest)
+                  if (device.ModuleInPreAmp(HidDeviceLogic.ModuleHardwareAddress.HW_ADDRESS_PHONO) && phonoBootloaderRunning)
                   {
                     str.AppendLine("- PHONO bootloader is running");
                   }
-                  if (device.ModuleInPreAmp(HidDeviceLogic.ModuleHardwareAddress.HW_ADDRESS_EQ) && eqAppRunningThroughTest)
+                  if (device.ModuleInPreAmp(HidDeviceLogic.ModuleHardwareAddress.HW_ADDRESS_EQ) && eqBootloaderRunning)
                   {
                     str.AppendLine("- EQ bootloader is running");
                   }
@@ -221,26 +221,26 @@ namespace DIYPre_ConfigTool
                 device.mainUpdateOnly = true;
               }
 
-              lbInfo.Items.Add($"Found MAIN module" + CheckBootloaderRunning(mainAppRunningThroughTest));
-              if (mainAppRunningThroughTest)
+              lbInfo.Items.Add($"Found MAIN module" + CheckBootloaderRunning(mainBootloaderRunning));
+              if (mainBootloaderRunning)
               {
                 lbInfo.Items.Add("Please update mainboard first. The updateprocess can then continue using the mainboard application.");
               }
               if (device.ModuleInPreAmp(HidDeviceLogic.ModuleHardwareAddress.HW_ADDRESS_FRONT))
               {
-                lbInfo.Items.Add($"Found FRONT module" + CheckBootloaderRunning(frontAppRunningThroughTest));
+                lbInfo.Items.Add($"Found FRONT module" + CheckBootloaderRunning(frontBootloaderRunning));
               }
               if (device.ModuleInPreAmp(HidDeviceLogic.ModuleHardwareAddress.HW_ADDRESS_DIGIN))
               {
-                lbInfo.Items.Add($"Found DIGIN module" + CheckBootloaderRunning(digInAppRunningThroughTest));
+                lbInfo.Items.Add($"Found DIGIN module" + CheckBootloaderRunning(digInBootloaderRunning));
               }
               if (device.ModuleInPreAmp(HidDeviceLogic.ModuleHardwareAddress.HW_ADDRESS_PHONO))
               {
-                lbInfo.Items.Add($"Found PHONO module" + CheckBootloaderRunning(phonoAppRunningThroughTest));
+                lbInfo.Items.Add($"Found PHONO module" + CheckBootloaderRunning(phonoBootloaderRunning));
               }
               if (device.ModuleInPreAmp(HidDeviceLogic.ModuleHardwareAddress.HW_ADDRESS_EQ))
               {
-                lbInfo.Items.Add($"Found EQ module" + CheckBootloaderRunning(eqAppRunningThroughTest));
+                lbInfo.Items.Add($"Found EQ module" + CheckBootloaderRunning(eqBootloaderRunning));
               }
             }
             // not connected succesfully

@@ -414,13 +414,13 @@ namespace HIDInterface
             this._moduleUpdateFilename = "";
             this._currentUpdateModule = ModuleHardwareAddress.HW_ADDRESS_INVALID;
         }
-        public void AddCallBackUpdateButtonOnEditForm()
+        public void ShowUpdateButtonOnEditForm()
         {
             if (_callBackUpdateButtonOnEditForm != null)
                 _callBackUpdateButtonOnEditForm();
         }
 
-        public void SetUpdateInfo(float aHardwareVersion, float aFirmwareVersion, byte moduleBuild, byte moduleMinor, byte moduleMajor, bool btModuleInstalled)
+        public void SetUpdateInfo(float aHardwareVersion, float aFirmwareVersion, byte bundleBuild, byte bundleMinor, byte bundleMajor, bool btModuleInstalled)
         {
             this._bundleFilePath = DIYPre_ConfigTool.Program.mainController.BundleFilePath;
             this._bundleUpdateFilename = DIYPre_ConfigTool.Program.mainController.UpdateInfoFilename;
@@ -432,9 +432,9 @@ namespace HIDInterface
             this._firmwareVersion = aFirmwareVersion;
             this._hardwareVersion = aHardwareVersion;
 
-            this._bundleBuild = moduleBuild;
-            this._bundleMinor = moduleMinor;
-            this._bundleMajor = moduleMajor;
+            this._bundleBuild = bundleBuild;
+            this._bundleMinor = bundleMinor;
+            this._bundleMajor = bundleMajor;
 
             this._btModuleInstalled = btModuleInstalled;
         }
@@ -540,21 +540,21 @@ namespace HIDInterface
 
             if (_deviceConnected)
             {
-                StringBuilder manufacturerStr = new StringBuilder(255);
+                StringBuilder stringBuffer = new StringBuilder(255);
 
-                int result = HidApi.hid_get_manufacturer_string(this._deviceHandle, manufacturerStr, 255);
+                int result = HidApi.hid_get_manufacturer_string(this._deviceHandle, stringBuffer, 255);
                 if (result == 0)
-                    _manufacturerStr = manufacturerStr.ToString();
+                    _manufacturerStr = stringBuffer.ToString();
 
-                result = HidApi.hid_get_product_string(this._deviceHandle, manufacturerStr, 255);
+                result = HidApi.hid_get_product_string(this._deviceHandle, stringBuffer, 255);
                 if (result == 0)
-                    _productStr = manufacturerStr.ToString();
+                    _productStr = stringBuffer.ToString();
 
-                result = HidApi.hid_get_serial_number_string(this._deviceHandle, manufacturerStr, 255);
+                result = HidApi.hid_get_serial_number_string(this._deviceHandle, stringBuffer, 255);
                 if (result == 0)
-                    _serialNumberStr = manufacturerStr.ToString();
+                    _serialNumberStr = stringBuffer.ToString();
 
-                manufacturerStr.Clear();
+                stringBuffer.Clear();
             }
         }
 
@@ -2250,7 +2250,7 @@ namespace HIDInterface
         {
             //sample intelhex line :10010000214601360121470136007EFE09D2190140
 
-            StringBuilder buf = new StringBuilder(READ_TIMEOUT_MSECS);
+            StringBuilder buf = new StringBuilder(50);
             int i, checksum;
             byte type = (byte)hexRecordType;
             int lineLenCounter = 0, lineOffset = 0, remainingLineLenCounter = 0;
