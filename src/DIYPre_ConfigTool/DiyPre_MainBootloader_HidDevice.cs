@@ -43,7 +43,7 @@ namespace DIYPre_ConfigTool
             // setup callback for main received data
             SetReceiveEventProperty(new HidDeviceLogic.responseReceivedEvent(this.DiyPre_Main_DataReceived));
 
-            (aForm as EditDIYPREAMPMainBootloader).SetFilename(BundleUpdateFilename);
+            aForm.SetFilename(BundleUpdateFilename);
 
 
             return aForm;

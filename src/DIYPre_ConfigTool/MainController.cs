@@ -385,7 +385,7 @@ namespace DIYPre_ConfigTool {
       if (_attachDetachCallback != null) {
         // prepare the device com context
         if ((attachDetached == HIDInterface.AttachDetachEnum.AD_ATTACHED) && (SynchronizationContext.Current != null)) {
-          ((device as HIDInterface.HidDevice)).PrepareEditForm(SynchronizationContext.Current, _mainForm);
+          (device as HIDInterface.HidDevice).PrepareEditForm(SynchronizationContext.Current, _mainForm);
         }
         _attachDetachCallback(device, attachDetached);
       }

@@ -482,11 +482,9 @@ namespace HIDInterface
 
         public static string IncludeTrailingPathDelimiter(string path)
         {
-            char tc = System.IO.Path.DirectorySeparatorChar;
-            string strc = tc.ToString();
+            string strc = System.IO.Path.DirectorySeparatorChar.ToString();
 
-            tc = System.IO.Path.AltDirectorySeparatorChar;
-            string strcAlt = tc.ToString();
+            string strcAlt = System.IO.Path.AltDirectorySeparatorChar.ToString();
 
             path = path.TrimEnd();
             {   
@@ -604,7 +602,7 @@ namespace HIDInterface
                             {
                                 // The packet is copied because inBuf is reused by the next read,
                                 // which would overwrite it before the caller reads the data.
-                                _readAfterWriteDataBuf = ((byte[])inBuf.Clone()).ToArray();
+                                _readAfterWriteDataBuf = (byte[])inBuf.Clone();
                                 _readAfterWriteDataAvailable = true;
                                 _dataPacketReceived.Release();
 
@@ -837,7 +835,7 @@ namespace HIDInterface
 
                     int byteCount = int.Parse(IntelHexArray.Substring(1, 2), System.Globalization.NumberStyles.HexNumber);
                     int pgmAddress = int.Parse(IntelHexArray.Substring(3, 4), System.Globalization.NumberStyles.HexNumber);
-                    hexRecordType = (IntelHexRecordType)(byte)(byte.Parse(IntelHexArray.Substring(7, 2), System.Globalization.NumberStyles.HexNumber));
+                    hexRecordType = (IntelHexRecordType)byte.Parse(IntelHexArray.Substring(7, 2), System.Globalization.NumberStyles.HexNumber);
 
                     // The buffer is sized byteCount + 5: four header bytes, the data, and the
                     // checksum.
@@ -855,8 +853,7 @@ namespace HIDInterface
                     int inIx = 9, bufIx;
                     for (bufIx = 0, inIx = 9; bufIx < byteCount; bufIx++, inIx += 2)
                     {
-                        int bufByte = (byte)(byte.Parse(IntelHexArray.Substring(inIx, 2), System.Globalization.NumberStyles.HexNumber));
-                        decodedBin[bufIx + 4] = (byte)(bufByte);
+                        decodedBin[bufIx + 4] = byte.Parse(IntelHexArray.Substring(inIx, 2), System.Globalization.NumberStyles.HexNumber);
                         checksum += decodedBin[bufIx + 4];
                     }
 
@@ -2305,7 +2302,6 @@ namespace HIDInterface
         public bool SetFrontSPImemory(string filename)
         {
             bool result = true;
-            List<byte> nextLine = new List<byte>();
             List<string> lines = new List<string>();
 
             if(File.Exists(filename))
@@ -2327,9 +2323,6 @@ namespace HIDInterface
                                 {
                                     if (currentline.StartsWith(":"))
                                     {
-                                        nextLine.Clear();
-                                        currentline.Split(new char[] { ' ' });
-
                                         if (currentline.Length > 10)
                                         {
                                             lines.Add(currentline);
@@ -2401,7 +2394,6 @@ namespace HIDInterface
         public bool SetDIGINSPImemory(string filename)
         {
             bool result = true;
-            List<byte> nextLine = new List<byte>();
             List<string> lines = new List<string>();
 
             if (File.Exists(filename))
@@ -2421,9 +2413,6 @@ namespace HIDInterface
                                 {
                                     if (currentline.StartsWith(":"))
                                     {
-                                        nextLine.Clear();
-                                        currentline.Split(new char[] { ' ' });
-
                                         if (currentline.Length > 10)
                                         {
                                             lines.Add(currentline);
