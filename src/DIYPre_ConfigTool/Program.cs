@@ -68,7 +68,7 @@ namespace DIYPre_ConfigTool
   };
 
   /// <summary>
-  /// The parameter read request, as RetrieveSystemMetrics builds it by hand.
+  /// The parameter read request that RetrieveSystemMetrics sends.
   /// </summary>
   public enum DataRequestTypes
   {

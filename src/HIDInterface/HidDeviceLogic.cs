@@ -764,8 +764,8 @@ namespace HIDInterface
                 // The record is cut at the space left in the 65-byte packet. That is 62 bytes for
                 // MAIN and 60 for other modules.
                 lenToBeSend = intelHexArray.Length < (65 - dataOffset) ? intelHexArray.Length: 65 - dataOffset;
-                outbuf[1] = (byte)(64);
-                outbuf[2] = (byte)((aProgramMode?0x01:0x02));
+                outbuf[1] = (byte)ModuleBootloaderCommands.BC_Firm_Update;
+                outbuf[2] = (byte)(aProgramMode ? UpdateSubCommand.USC_StartPgm : UpdateSubCommand.USC_StartVerify);
             }
             else
             {
@@ -775,8 +775,8 @@ namespace HIDInterface
                 // The length byte counts the record plus the two command bytes (0x40 and the
                 // mode). A 21-byte record gives 23.
                 outbuf[2] = (byte)(lenToBeSend + 2);
-                outbuf[3] = (byte)(64);
-                outbuf[4] = (byte)((aProgramMode ? 0x01 : 0x02));
+                outbuf[3] = (byte)ModuleBootloaderCommands.BC_Firm_Update;
+                outbuf[4] = (byte)(aProgramMode ? UpdateSubCommand.USC_StartPgm : UpdateSubCommand.USC_StartVerify);
             }
 
             for (dataSend=0; dataSend < lenToBeSend; dataSend++)
@@ -891,15 +891,15 @@ namespace HIDInterface
             Array.Clear(outbuf, 0, outbuf.Length);
             if (deviceAddress == ModuleHardwareAddress.HW_ADDRESS_MAIN)
             {
-                outbuf[1] = 0x40;
-                outbuf[2] = 0x00;
+                outbuf[1] = (byte)ModuleBootloaderCommands.BC_Firm_Update;
+                outbuf[2] = (byte)UpdateSubCommand.USC_InitUpdate;
             }
             else
             {
                 outbuf[1] = (byte)deviceAddressToConfigData(deviceAddress);
                 outbuf[2] = 5;
-                outbuf[3] = 0x40;
-                outbuf[4] = 0x00;
+                outbuf[3] = (byte)ModuleBootloaderCommands.BC_Firm_Update;
+                outbuf[4] = (byte)UpdateSubCommand.USC_InitUpdate;
             }
 
             int tryCnt = 0;
@@ -937,8 +937,8 @@ namespace HIDInterface
 
             Array.Clear(outBuf, 0, outBuf.Length);
 
-            outBuf[1] = 0x01;
-            outBuf[2] = 1;
+            outBuf[1] = (byte)DIYPre_ConfigTool.DIYUSBCommands.USBCOM_USB_QUERY;
+            outBuf[2] = (byte)DIYPre_ConfigTool.DIYUSBQUERYSubCommands.USBQRYSUBCMD_GET_INFO;
             outBuf[3] = (byte)deviceAddress;
 
 
@@ -1004,7 +1004,7 @@ namespace HIDInterface
                     // Bit 7 marks a valid entry, bit 0 set means bootloader (2), and clear means
                     // application (1). Bit 1 reports Bluetooth. For example, 0x83 gives bootloader
                     // with BT, and 0x80 gives application without BT.
-                    RunMode rm = (RunMode)((mainBufResult & 0x01) != 0 ? 2 : 1);
+                    RunMode rm = (mainBufResult & 0x01) != 0 ? RunMode.RM_BOOTLOADER : RunMode.RM_APPLICATION;
                     bool btPresent = (mainBufResult & 0x02) == 0x02;
                     result = new DeviceOverviewItem(moduleToBeTested, rm, 0, 0, btPresent);
                 } else
@@ -1040,8 +1040,8 @@ namespace HIDInterface
 
             Array.Clear(outBuf, 0, outBuf.Length);
 
-            outBuf[1] = 0x01;
-            outBuf[2] = 1;
+            outBuf[1] = (byte)DIYPre_ConfigTool.DIYUSBCommands.USBCOM_USB_QUERY;
+            outBuf[2] = (byte)DIYPre_ConfigTool.DIYUSBQUERYSubCommands.USBQRYSUBCMD_GET_INFO;
             outBuf[3] = (byte)ModuleHardwareAddress.HW_ADDRESS_MAIN;
 
 
@@ -1116,8 +1116,8 @@ namespace HIDInterface
             byte[] inBuf = new byte[65];
 
             Array.Clear(outBuf, 0, outBuf.Length);
-            outBuf[1] = 0x01;
-            outBuf[2] = 5;
+            outBuf[1] = (byte)DIYPre_ConfigTool.DIYUSBCommands.USBCOM_USB_QUERY;
+            outBuf[2] = (byte)DIYPre_ConfigTool.DIYUSBQUERYSubCommands.USBQRYSUBCMD_GET_MODULE_STATUS;
             outBuf[3] = (byte)hwAddress;
 
             // Only two attempts are made (commTry 1 and 2). The reply content is not inspected.
@@ -1152,9 +1152,9 @@ namespace HIDInterface
             byte[] inBuf = new byte[65];
 
             outBuf[0] = 0x00;
-            outBuf[1] = 0x01;
-            outBuf[2] = 0x01;
-            outBuf[3] = 0x01;
+            outBuf[1] = (byte)DIYPre_ConfigTool.DIYUSBCommands.USBCOM_USB_QUERY;
+            outBuf[2] = (byte)DIYPre_ConfigTool.DIYUSBQUERYSubCommands.USBQRYSUBCMD_GET_INFO;
+            outBuf[3] = (byte)DIYPre_ConfigTool.DIYConfigToolSubCommands.CTSC_QUERY;
             if(ReadAfterWriteUsbCommand(ref outBuf, ref inBuf, 100))
                 {
                 result = (inBuf[12] & 0x02) != 0;
@@ -1180,11 +1180,11 @@ namespace HIDInterface
             byte[] recvBuf = new byte[65];
 
             sendBuf[0] = 0x00;
-            sendBuf[1] = 0x1E;
+            sendBuf[1] = (byte)DIYPre_ConfigTool.DataRequestTypes.CMD_READ_PARAM;
             // Bit 7 on the command byte selects a read of the metrics. A failed import leaves all
             // three counters at 0.
             sendBuf[2] = (byte)(metricsCommandByte | 0x80);
-            sendBuf[3] = 5;
+            sendBuf[3] = (byte)DIYPre_ConfigTool.MainBusRequests.CMD_READ_SYSTEM_METRICS;
 
             for (int commTry = 1; commTry < 3; commTry++)
             {
@@ -1221,7 +1221,7 @@ namespace HIDInterface
                 // The length is 5 plus each line and its terminating zero. The caller must keep
                 // the text short enough to fit the 65-byte buffer, or the copy below overruns it.
                 outBuf[2] = (byte)(5 + line1.Length + 1 + line2.Length + 1 + line3.Length + 1);
-                outBuf[3] = 0x40;
+                outBuf[3] = (byte)ModuleBootloaderCommands.BC_Firm_Update;
                 outBuf[4] = (byte)UpdateSubCommand.USC_ShowUpdateItem;
                 // Byte 5 packs the line count in the low bits, the alignment in bits 2–3, and the
                 // hourglass flag in bit 7.
@@ -1287,16 +1287,16 @@ namespace HIDInterface
                     // that fails, nothing is sent.
                     startedBootloader = SetMainBusController();
 
-                    outBuf[1] = (byte)(1);
-                    outBuf[2] = (byte)(0x63);
+                    outBuf[1] = (byte)DIYPre_ConfigTool.DIYUSBCommands.USBCOM_USB_QUERY;
+                    outBuf[2] = (byte)DIYPre_ConfigTool.DIYUSBQUERYSubCommands.USBQRYSUBCMD_START_BOOTLOADER;
                 }
                 else
                 {
                     startedBootloader = true;
                     outBuf[1] = (byte)deviceAddressToConfigData(deviceAddress);
-                    outBuf[2] = (byte)(5);
-                    outBuf[3] = (byte)(0x01);
-                    outBuf[4] = (byte)(0x63);
+                    outBuf[2] = 5;
+                    outBuf[3] = (byte)ModuleBootloaderCommands.BC_USBCOM_USB_QUERY;
+                    outBuf[4] = (byte)DIYPre_ConfigTool.DIYUSBQUERYSubCommands.USBQRYSUBCMD_START_BOOTLOADER;
                 }
                 if (startedBootloader)
                 {
@@ -1323,8 +1323,8 @@ namespace HIDInterface
                 if (startedBootloader && deviceAddress != ModuleHardwareAddress.HW_ADDRESS_MAIN)
                 {
                     Array.Clear(outBuf, 0, outBuf.Length);
-                    outBuf[1] = (byte)(0x01);
-                    outBuf[2] = (byte)(5);
+                    outBuf[1] = (byte)DIYPre_ConfigTool.DIYUSBCommands.USBCOM_USB_QUERY;
+                    outBuf[2] = (byte)DIYPre_ConfigTool.DIYUSBQUERYSubCommands.USBQRYSUBCMD_GET_MODULE_STATUS;
                     outBuf[3] = (byte)(deviceAddress);
 
                     tryCnt = 0;
@@ -1787,7 +1787,7 @@ namespace HIDInterface
             byte[] inBuf = new byte[65];
 
             outBuf[0] = 0x00;
-            outBuf[1] = 41;
+            outBuf[1] = (byte)DIYPre_ConfigTool.DIYUSBCommands.USBCOM_SERIALNUMBER;
             outBuf[2] = 0x01;
 
             if (ReadAfterWriteUsbCommand(ref outBuf, ref inBuf, 100))
@@ -1829,7 +1829,7 @@ namespace HIDInterface
             char[] newSerial = newSerialNumber.ToCharArray();
 
             outBuf[0] = 0x00;
-            outBuf[1] = 41;
+            outBuf[1] = (byte)DIYPre_ConfigTool.DIYUSBCommands.USBCOM_SERIALNUMBER;
             outBuf[2] = 0x02;
 
             int ix;
@@ -1859,7 +1859,7 @@ namespace HIDInterface
             byte[] inBuf = new byte[65];
 
             outBuf[0] = 0x00;
-            outBuf[1] = 42;
+            outBuf[1] = (byte)DIYPre_ConfigTool.DIYUSBCommands.USBCOM_CALIBRATIONFACTORS;
             outBuf[2] = 0x01;
 
             if (ReadAfterWriteUsbCommand(ref outBuf, ref inBuf, 100))
@@ -1900,7 +1900,7 @@ namespace HIDInterface
             byte[] inBuf = new byte[65];
 
             outBuf[0] = 0x00;
-            outBuf[1] = 43;
+            outBuf[1] = (byte)DIYPre_ConfigTool.DIYUSBCommands.USBCOM_TEST_GAIN_SWITCH;
             outBuf[2] = 0x03;  // 0x03 = typeconversion shift values
 
 
@@ -1938,7 +1938,7 @@ namespace HIDInterface
             // 04. Negative values wrap when cast to UInt32.
             UInt32 tmpData = (UInt32)(volume * 100);
             outBuf[0] = 0x00;
-            outBuf[1] = 43;
+            outBuf[1] = (byte)DIYPre_ConfigTool.DIYUSBCommands.USBCOM_TEST_GAIN_SWITCH;
             outBuf[2] = 0x01;
 
             outBuf[4] = (byte)(tmpData & 0xFF);    // little endian
@@ -1976,7 +1976,7 @@ namespace HIDInterface
             byte[] inBuf = new byte[65];
 
             outBuf[0] = 0x00;
-            outBuf[1] = 42;
+            outBuf[1] = (byte)DIYPre_ConfigTool.DIYUSBCommands.USBCOM_CALIBRATIONFACTORS;
             if(leftSide) 
                 outBuf[2] = 0x02;  // = typeconversion channel L
             else
@@ -2022,7 +2022,7 @@ namespace HIDInterface
             byte[] inBuf = new byte[65];
 
             datagram[0] = 0x00;
-            datagram[1] = 40;
+            datagram[1] = (byte)DIYPre_ConfigTool.DIYUSBCommands.USBCOM_VERSIONINFO;
             datagram[2] = 0x01; //read
             datagram[3] = (byte)index; // read from index
             datagram[4] = (byte)(Count); // read number of records
@@ -2080,7 +2080,7 @@ namespace HIDInterface
             byte[] inBuf = new byte[65];
 
             datagram[0] = 0x00;
-            datagram[1] = 40;
+            datagram[1] = (byte)DIYPre_ConfigTool.DIYUSBCommands.USBCOM_VERSIONINFO;
             datagram[2] = 0x02; //write
             datagram[4] = ulr.versionBCD.build;
             datagram[5] = ulr.versionBCD.minor;
@@ -2179,11 +2179,11 @@ namespace HIDInterface
             // In application mode (0), MAIN takes the bus with command 11. In bootloader (1), a
             // different command is sent. Without a known status nothing is sent.
             if (bootloaderStatus == 0)
-                datagram[1] = 11;
+                datagram[1] = (byte)DIYPre_ConfigTool.DIYUSBCommands.USBCOM_REQ_BUS;
             else if (bootloaderStatus == 1)
             {
-                datagram[1] = 0x01;
-                datagram[2] = 0x03;
+                datagram[1] = (byte)DIYPre_ConfigTool.DIYUSBCommands.USBCOM_USB_QUERY;
+                datagram[2] = (byte)DIYPre_ConfigTool.DIYUSBQUERYSubCommands.USBQRYSUBCMD_MAKE_MAIN_BUSMASTER;
             }
             else
                 return false;
@@ -2216,7 +2216,7 @@ namespace HIDInterface
             byte[] inBuf = new byte[65];
 
             datagram[0] = 0x00;
-            datagram[1] = 12;
+            datagram[1] = (byte)DIYPre_ConfigTool.DIYUSBCommands.USBCOM_REL_BUS;
 
             int tryCnt = 0;
             while (!result && ++tryCnt <= 3)

@@ -85,8 +85,8 @@ namespace HIDInterface
             outBuf[0] = 0;
             // Byte 0 is the report ID, byte 1 selects the parser on the device, byte 2 the
             // command.
-            outBuf[1] = 1;
-            outBuf[2] = 2;  // 2 is the code for disconnect
+            outBuf[1] = (byte)DIYPre_ConfigTool.DIYUSBCommands.USBCOM_USB_QUERY;
+            outBuf[2] = (byte)DIYPre_ConfigTool.DIYUSBQUERYSubCommands.USBQRYSUBCMD_PC_APP_CLOSED;  // 2 is the code for disconnect
             foreach (var hidDevice in _hidDevices)
             {
                 hidDevice.ReadAfterWriteUsbCommand(ref outBuf, ref inBuf, 100);
